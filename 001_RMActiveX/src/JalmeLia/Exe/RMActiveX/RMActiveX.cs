@@ -13,7 +13,7 @@ namespace Brivato.Erp.ActiveX
         #region RM激活控件的代码,针对安全网站使用(不要改动)
         //实现对一系列安全接口的支持 
         const string _IID_IDispatch = "{00020400-0000-0000-C000-000000000046}";
-        const string _IID_IDispatchEx = "{a6ef9860-c720-11d0-9337-00a0c90dcaa9}";
+        const string _IID_IDispatchEx = "{A6EF9860-C720-11D0-9337-00A0C90DCAA9}";
         const string _IID_IPersistStorage = "{0000010A-0000-0000-C000-000000000046}";
         const string _IID_IPersistStream = "{00000109-0000-0000-C000-000000000046}";
         const string _IID_IPersistPropertyBag = "{37D84F60-42CB-11CE-8135-00AA004BB851}";
@@ -32,7 +32,7 @@ namespace Brivato.Erp.ActiveX
         {
             int Rslt = E_FAIL;
 
-            string guid = riid.ToString("B");
+            string guid = riid.ToString("B").ToUpperInvariant();
             pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER |
                               INTERFACESAFE_FOR_UNTRUSTED_DATA;
             switch (guid)
@@ -65,7 +65,7 @@ namespace Brivato.Erp.ActiveX
         {
             int Rslt = E_FAIL;
 
-            string guid = riid.ToString("B");
+            string guid = riid.ToString("B").ToUpperInvariant();
             switch (guid)
             {
                 case _IID_IDispatch:
