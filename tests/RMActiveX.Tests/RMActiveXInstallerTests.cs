@@ -29,7 +29,8 @@ namespace Brivato.Erp.ActiveX.Tests
         static RMActiveXInstaller Installer()
         {
             RMActiveXInstaller installer = new RMActiveXInstaller();
-            installer.Context = new InstallContext(null, new[] { "TargetDir=" + TargetDir });
+            installer.Context = new InstallContext();
+            installer.Context.Parameters["TargetDir"] = TargetDir;
             return installer;
         }
 
