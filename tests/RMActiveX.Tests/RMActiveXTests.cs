@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Xunit;
 
@@ -11,6 +12,15 @@ namespace Brivato.Erp.ActiveX.Tests
 {
     public class RMActiveXTests
     {
+        [Serializable]
+        class NotADataSet
+        {
+            public static bool Made;
+
+            [OnDeserialized]
+            void Deserialized(StreamingContext context) { Made = true; }
+        }
+
         static readonly byte[] Report = { 1, 2, 3 };
 
         static DataSet Orders(Type extraColumn = null)
@@ -61,6 +71,10 @@ namespace Brivato.Erp.ActiveX.Tests
                 Assert.Equal(Report, control.ReportStream);
                 Assert.Equal("Pear", control.PrintData.Tables["Orders"].Rows[1]["Name"]);
                 Assert.Throws<FormatException>(() => control.InitWebReport("orders.rmf", "AQID", "not base64!"));
+                MemoryStream other = new MemoryStream();
+                new BinaryFormatter().Serialize(other, new NotADataSet());
+                Assert.ThrowsAny<Exception>(() => control.InitWebReport("orders.rmf", "AQID", Convert.ToBase64String(other.ToArray())));
+                Assert.False(NotADataSet.Made, "only a DataSet may come out of the page's data");
             }
         }
 

@@ -1,18 +1,23 @@
+using System.Data;
+using System.Formats.Nrbf;
 using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Brivato.Erp.ActiveX
 {
     public class Serializer
     {
         /// <summary>
-        /// 反序列化BinaryFormatter写出的数据
+        /// 读出BinaryFormatter写出的DataSet: 只取其中的XML架构和DiffGram,不按数据里的类型建对象
         /// </summary>
-        public T BinaryDeserialize<T>(byte[] data)
+        public T BinaryDeserialize<T>(byte[] data) where T : DataSet, new()
         {
             using (MemoryStream stream = new MemoryStream(data))
             {
-                return (T)new BinaryFormatter().Deserialize(stream);
+                ClassRecord record = NrbfDecoder.DecodeClassRecord(stream);
+                T dataSet = new T();
+                dataSet.ReadXmlSchema(new StringReader(record.GetString("XmlSchema")));
+                dataSet.ReadXml(new StringReader(record.GetString("XmlDiffGram")), XmlReadMode.DiffGram);
+                return dataSet;
             }
         }
     }
