@@ -37,7 +37,7 @@ namespace Brivato.Erp.ActiveX.Tests
             return data;
         }
 
-        static string Base64(DataSet data)
+        static string Base64(object data)
         {
             MemoryStream stream = new MemoryStream();
             new BinaryFormatter().Serialize(stream, data);
@@ -71,9 +71,7 @@ namespace Brivato.Erp.ActiveX.Tests
                 Assert.Equal(Report, control.ReportStream);
                 Assert.Equal("Pear", control.PrintData.Tables["Orders"].Rows[1]["Name"]);
                 Assert.Throws<FormatException>(() => control.InitWebReport("orders.rmf", "AQID", "not base64!"));
-                MemoryStream other = new MemoryStream();
-                new BinaryFormatter().Serialize(other, new NotADataSet());
-                Assert.ThrowsAny<Exception>(() => control.InitWebReport("orders.rmf", "AQID", Convert.ToBase64String(other.ToArray())));
+                Assert.ThrowsAny<Exception>(() => control.InitWebReport("orders.rmf", "AQID", Base64(new NotADataSet())));
                 Assert.False(NotADataSet.Made, "only a DataSet may come out of the page's data");
             }
         }
