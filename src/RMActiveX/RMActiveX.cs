@@ -140,8 +140,8 @@ namespace Brivato.Erp.ActiveX
         {
             byte[] reportStream = Convert.FromBase64String(reportValue);
             byte[] data = Convert.FromBase64String(dataValue);
-            Serializer bc = new Brivato.Erp.ActiveX.Serializer();
-            DataSet ds = bc.BinaryDeserialize<DataSet>(data);
+            Serializer serializer = new Serializer();
+            DataSet ds = serializer.BinaryDeserialize<DataSet>(data);
             InitReport(fileName, reportStream, ds);
         }
 
@@ -223,15 +223,12 @@ namespace Brivato.Erp.ActiveX
 
             private void LoadDataSet(DataSet data)
             {
-                DataSet ds = data;
                 rmReport.ClearData();
-                if (ds != null)
+                if (data != null)
                 {
-                    string tableName;
-                    foreach (DataTable dt in ds.Tables)
+                    foreach (DataTable dt in data.Tables)
                     {
-                        tableName = dt.TableName;
-                        rmReport.LoadData(tableName, TransToRecordSet(dt));
+                        rmReport.LoadData(dt.TableName, TransToRecordSet(dt));
                     }
                 }
             }
@@ -268,7 +265,7 @@ namespace Brivato.Erp.ActiveX
                         }
                         catch
                         {
-                            if ((row[i] is string) && row[i]!=null && row[i] != (object)DBNull.Value) 
+                            if ((row[i] is string) && row[i]!=null && row[i] != DBNull.Value) 
                             {
                                 byte[] data = Encoding.Default.GetBytes(row[i].ToString());
                                 string gbk = Encoding.Default.GetString(data);
