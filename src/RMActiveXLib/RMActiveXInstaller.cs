@@ -46,10 +46,10 @@ namespace RMActiveXLibrary
             info.Arguments = args;
             info.CreateNoWindow = true;//不显示dos命令行窗口
             info.UseShellExecute = false;
-            Process temp = Process.Start(info);
-            temp.WaitForExit();
+            Process process = Process.Start(info);
+            process.WaitForExit();
 
-            temp.Close();
+            process.Close();
         }
 
         public override void Uninstall(IDictionary savedState)
